@@ -65,7 +65,7 @@ namespace DrameLix.APP
                 // Domain and user name go into the channel name, so each signed-in user gets a
                 // separate running copy.
                 IpcServerChannel chan = new IpcServerChannel(String.Format("Sage.Komunikator.{0}.{1}", Environment.UserDomainName, Environment.UserName));
-                ChannelServices.RegisterChannel(chan, true);
+                ChannelServices.RegisterChannel(chan, (IChannel)chan is ISecurableChannel);
                 // SingleCall builds a fresh RemoteBrowser for every call, so shared state lives in
                 // s_Informator.
                 RemotingConfiguration.RegisterWellKnownServiceType(typeof(RemoteBrowser), "RemoteBrowser", WellKnownObjectMode.SingleCall);
@@ -92,7 +92,7 @@ namespace DrameLix.APP
                 ChannelServices.UnregisterChannel(chan);
 
             }
-            catch (RemotingException)
+            catch (Exception ex) when (ex is RemotingException || ex.InnerException is InvalidOperationException) // Mono: a server already listens on the channel
             {
                 Console.WriteLine(Resource.IsRun);
             }
