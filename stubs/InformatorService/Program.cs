@@ -8,7 +8,7 @@ using System.Data;
 using System.ServiceModel;
 using SoapCore;
 
-var builder = WebApplication.CreateBuilder(args);
+var builder = WebApplication.CreateBuilder(args.Skip(1).ToArray());
 builder.Services.AddSoapCore();
 builder.Services.AddSingleton(new InformatorService(args[0]));
 var app = builder.Build();
