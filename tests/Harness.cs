@@ -33,6 +33,11 @@ namespace DrameLix.APP.Tests
             }
         }
 
+        public static void ForPort(int port, string what)
+        {
+            For(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, what);
+        }
+
         /// <summary>Answers the next dialog of type T shown on this thread.</summary>
         public static void Answer<T>(Action<T> fill, DialogResult result) where T : Form
         {
@@ -71,7 +76,7 @@ namespace DrameLix.APP.Tests
             string dll = Directory.GetFiles(Path.Combine(Home.Repo, "stubs", "InformatorService", "bin"), "InformatorService.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTime).First();
             m_Process = Start("dotnet", $"\"{dll}\" \"{DataFile}\" --urls http://127.0.0.1:{Port}");
-            Wait.For(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch (SocketException) { return false; } }, "the service");
+            Wait.ForPort(Port, "the service");
         }
 
         public string Url => $"http://127.0.0.1:{Port}/Informator/DrameLix.asmx";
@@ -116,6 +121,31 @@ namespace DrameLix.APP.Tests
         }
     }
 
+    /// <summary>Debian's squid asking for basic sign-in, with informator.test standing for this machine.</summary>
+    class Squid : IDisposable
+    {
+        public readonly int Port = Service.FreePort();
+        private readonly Process m_Process;
+
+        public Squid(string dir, string user, string password)
+        {
+            Directory.CreateDirectory(dir);
+            Wait.Run("htpasswd", $"-bc {dir}/passwd {user} {password}");
+            File.WriteAllText(Path.Combine(dir, "hosts"), "127.0.0.1 informator.test\n");
+            File.WriteAllText(Path.Combine(dir, "squid.conf"), $"http_port 127.0.0.1:{Port}\nauth_param basic program /usr/lib/squid/basic_ncsa_auth {dir}/passwd\n" +
+                $"acl signedin proxy_auth REQUIRED\nhttp_access allow signedin\nhttp_access deny all\nhosts_file {dir}/hosts\n" +
+                "cache deny all\naccess_log none\ncache_log /dev/null\npid_filename none\n");
+            m_Process = Service.Start("squid", $"-N -f {dir}/squid.conf");
+            Wait.ForPort(Port, "squid");
+        }
+
+        public void Dispose()
+        {
+            m_Process.Kill();
+            m_Process.WaitForExit();
+        }
+    }
+
     /// <summary>A home folder of its own: the data folder and the registry value for the service.</summary>
     class Home : IDisposable
     {
@@ -149,7 +179,9 @@ namespace DrameLix.APP.Tests
 
         public string[] Ids => System.IO.File.Exists(File(Resource.xmlFile)) ? Load(Resource.xmlFile).SelectNodes("//Komunikat/Id").Cast<XmlNode>().Select(n => n.InnerText).ToArray() : new string[0];
 
-        public DateTime Config(string node) => DateTime.Parse(Load(Resource.configFile).SelectSingleNode("//" + node).InnerText);
+        public string Config(string node) => Load(Resource.configFile).SelectSingleNode("//" + node).InnerText;
+
+        public DateTime LastGet => DateTime.Parse(Config(Resource.lastGet));
 
         public string Log => string.Concat(Directory.GetFiles(Data, "*_KomunikatorLog.log").Select(f =>
         {

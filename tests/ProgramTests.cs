@@ -57,7 +57,7 @@ namespace DrameLix.APP.Tests
                     Wait.For(() => home.Ids.Length == 3 && home.Log.Contains("Start"), "the messages of both SNs");
                     Assert.Equal(new[] { "1", "2", "3" }, home.Ids);
                     Assert.Contains("XSLKomunikaty.xslt", home.Load(Resource.xmlFile).FirstChild.Value);
-                    Assert.InRange(home.Config(Resource.lastGet), DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
+                    Assert.InRange(home.LastGet, DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
 
                     // The page that the list window shows, from the files copied to the data folder.
                     XslCompiledTransform xslt = new XslCompiledTransform();
@@ -99,7 +99,7 @@ namespace DrameLix.APP.Tests
 
                     Wait.For(() => home.Ids.Contains("4"), "the refresh");
                     Assert.Equal(new[] { "8", "1", "4" }, home.Ids);
-                    Assert.InRange(home.Config(Resource.lastGet), DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
+                    Assert.InRange(home.LastGet, DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
                 }
                 finally
                 {
