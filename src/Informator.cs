@@ -72,6 +72,8 @@ namespace DrameLix.APP
                 m_Ni.BalloonTipClicked += new EventHandler(m_Ni_BalloonTipClicked);
 
                 m_Ni.Visible = false;
+                // Mono makes the tray window only once an icon is set, on the thread that shows it
+                m_Ni.Icon = Resource.letters;
 
                 m_przypomnij = DateTime.MinValue;
 
@@ -271,7 +273,8 @@ namespace DrameLix.APP
                 {
                     try
                     {
-                        Application.DoEvents();
+                        // Mono's tray icon redraws in DoEvents of the thread that owns it, so it waits for the blink timer
+                        lock (m_Ni) { Application.DoEvents(); }
 
                         if (IsBrowser == false || m_saKomunikaty == false)
                         {
@@ -373,7 +376,7 @@ namespace DrameLix.APP
                 {
                     while (m_DoWork)
                     {
-                        Application.DoEvents();
+                        lock (m_Ni) { Application.DoEvents(); }
                         try
                         {
                             if ((DateTime.Now.Second % 10 == 0) && mutex.WaitOne(MutexTimeOut) == true)
