@@ -273,8 +273,7 @@ namespace DrameLix.APP
                 {
                     try
                     {
-                        // Mono's tray icon redraws in DoEvents of the thread that owns it, so it waits for the blink timer
-                        lock (m_Ni) { Application.DoEvents(); }
+                        Application.DoEvents();
 
                         if (IsBrowser == false || m_saKomunikaty == false)
                         {
@@ -376,7 +375,7 @@ namespace DrameLix.APP
                 {
                     while (m_DoWork)
                     {
-                        lock (m_Ni) { Application.DoEvents(); }
+                        Application.DoEvents();
                         try
                         {
                             if ((DateTime.Now.Second % 10 == 0) && mutex.WaitOne(MutexTimeOut) == true)
