@@ -50,11 +50,10 @@ namespace DrameLix.APP.Tests
             using (Service service = new Service(Service.Message("1001", "1"), Service.Message("1001", "2"), Service.Message("2002", "2"), Service.Message("2002", "3")))
             using (Home home = new Home(service.Url))
             {
-                home.SignIn("1001", "2002");
-                Process app = home.Launch();
+                Process app = Launch(home, "1001", "2002");
                 try
                 {
-                    Wait.For(() => home.Ids.Length == 3 && home.Log.Contains("Start"), "the messages of both SNs");
+                    Wait.For(() => home.Ids.Length == 3, "the messages of both SNs");
                     Assert.Equal(new[] { "1", "2", "3" }, home.Ids);
                     Assert.Contains("XSLKomunikaty.xslt", home.Load(Resource.xmlFile).FirstChild.Value);
                     Assert.InRange(home.LastGet, DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
@@ -83,13 +82,12 @@ namespace DrameLix.APP.Tests
             using (Service service = new Service(Service.Message("1001", "1")))
             using (Home home = new Home(service.Url))
             {
-                home.SignIn("1001");
                 File.WriteAllText(home.File(Resource.xmlFile), "<Komunikaty><Komunikat><Id>8</Id><WazneDo>12/31/2099</WazneDo></Komunikat>" +
                     "<Komunikat><Id>9</Id><WazneDo>01/01/2000</WazneDo></Komunikat><Komunikat><Id>10</Id><WazneDo /></Komunikat></Komunikaty>");
-                Process app = home.Launch();
+                Process app = Launch(home, "1001");
                 try
                 {
-                    Wait.For(() => home.Ids.Contains("1") && home.Log.Contains("Start"), "the first fetch");
+                    Assert.Contains("1", home.Ids);
                     service.Serve(Service.Message("1001", "1"), Service.Message("1001", "4"));
 
                     XmlDocument config = home.Load(Resource.configFile);
@@ -114,11 +112,9 @@ namespace DrameLix.APP.Tests
             using (Service service = new Service(Service.Message("1001", "1")))
             using (Home home = new Home(service.Url))
             {
-                home.SignIn("1001");
-                Process app = home.Launch();
+                Process app = Launch(home, "1001");
                 try
                 {
-                    Wait.For(() => home.Log.Contains("Start"), "the worker");
                     Assert.Equal("", Windows("^Komunikaty$"));
 
                     Home.Remote().Show();
@@ -138,15 +134,22 @@ namespace DrameLix.APP.Tests
             using (Service service = new Service(Service.Message("1001", "1")))
             using (Home home = new Home(service.Url))
             {
-                home.SignIn("1001");
-                Process app = home.Launch();
-                Wait.For(() => home.Log.Contains("Start"), "the worker");
+                Process app = Launch(home, "1001");
 
                 Home.Remote().Stop();
 
                 Assert.True(app.WaitForExit(40000));
                 Assert.StartsWith("Stop", home.Log.Trim().Split('\n').Last());
             }
+        }
+
+        /// <summary>The program started with these SNs signed in, once its worker runs.</summary>
+        private static Process Launch(Home home, params string[] sns)
+        {
+            home.SignIn(sns);
+            Process app = home.Launch();
+            Wait.For(() => home.Log.Contains("Start"), "the worker");
+            return app;
         }
 
         private static string Windows(string name)
