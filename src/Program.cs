@@ -65,6 +65,7 @@ namespace DrameLix.APP
                 // Domain and user name go into the channel name, so each signed-in user gets a
                 // separate running copy.
                 IpcServerChannel chan = new IpcServerChannel(String.Format("Sage.Komunikator.{0}.{1}", Environment.UserDomainName, Environment.UserName));
+                // Secured where the channel can be (.NET); Mono's IpcServerChannel cannot, so the test is made at run time.
                 ChannelServices.RegisterChannel(chan, (IChannel)chan is ISecurableChannel);
                 // SingleCall builds a fresh RemoteBrowser for every call, so shared state lives in
                 // s_Informator.
