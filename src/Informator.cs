@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Diagnostics;
 using System.Text;
@@ -118,7 +119,7 @@ namespace DrameLix.APP
 
         public WaitHandle[] WaitEvent
         {
-            get { return m_WaitEvent.ToArray(); }
+            get { lock (m_WaitEvent) { return m_WaitEvent.ToArray(); } }
         }
 
         public bool IsBrowser
@@ -264,7 +265,10 @@ namespace DrameLix.APP
         private void _ThreadWork()
         {
             ManualResetEvent ResetEvent = new ManualResetEvent(false); ;
-            m_WaitEvent.Add(ResetEvent);
+            lock (m_WaitEvent)
+            {
+                m_WaitEvent.Add(ResetEvent);
+            }
             try
             {
                 _WriteToLog("Start  - {0}", DateTime.Now.ToShortTimeString());
@@ -369,7 +373,10 @@ namespace DrameLix.APP
             using (Mutex mutex = new Mutex(false, Resource.MutexName))
             {
                 ManualResetEvent ResetEvent = new ManualResetEvent(false); ;
-                m_WaitEvent.Add(ResetEvent);
+                lock (m_WaitEvent)
+                {
+                    m_WaitEvent.Add(ResetEvent);
+                }
                 
                 try
                 {
@@ -458,6 +465,11 @@ namespace DrameLix.APP
 
                 foreach (XmlNode anode in aktywneList)
                 {
+                    if (anode.LastChild == null)
+                    {
+                        continue;
+                    }
+
                     DateTime dt = Convert.ToDateTime(anode.LastChild.Value);
                     if (dt >= DateTime.Now)
                     {
@@ -680,11 +692,11 @@ namespace DrameLix.APP
 
                         if (DateTime.TryParse(Convert.ToString(r[dictNode[node.Name]]), out dtVal))
                         {
-                            node.LastChild.Value = dtVal.ToString("d");
+                            node.InnerText = dtVal.ToString("d");
                         }
                         else
                         {
-                            node.LastChild.Value = Convert.ToString(r[dictNode[node.Name]]);
+                            node.InnerText = Convert.ToString(r[dictNode[node.Name]]);
                         }
                     }
                     if (Resource.xmlUrl == node.Name)
@@ -836,7 +848,7 @@ namespace DrameLix.APP
                 XmlNodeList aktywneList = doc.SelectNodes(String.Format("//{0}", Resource.xmlWazneDoNode));
                 bool bSave = false;
 
-                foreach (XmlNode anode in aktywneList)
+                foreach (XmlNode anode in aktywneList.Cast<XmlNode>().ToList())
                 {
                     if (anode.LastChild == null)
                     {
@@ -888,6 +900,7 @@ namespace DrameLix.APP
                             m_saKomunikaty = bNew = true;
                         }
                     }
+                    SetConfigData(Resource.xmlTryNode, "0");
                     if (!bNew)
                     {
                         return false;
@@ -1076,7 +1089,10 @@ namespace DrameLix.APP
         private void _NotifyIcon()
         {
             ManualResetEvent ResetEvent = new ManualResetEvent(false);
-            m_WaitEvent.Add(ResetEvent);
+            lock (m_WaitEvent)
+            {
+                m_WaitEvent.Add(ResetEvent);
+            }
             
             try
             {
@@ -1142,6 +1158,10 @@ namespace DrameLix.APP
             finally
             {
                 ResetEvent.Set();
+                lock (m_WaitEvent)
+                {
+                    m_WaitEvent.Remove(ResetEvent);
+                }
             }
         }
 

@@ -82,8 +82,9 @@ namespace DrameLix.APP.Tests
             using (Service service = new Service(Service.Message("1001", "1")))
             using (Home home = new Home(service.Url))
             {
-                File.WriteAllText(home.File(Resource.xmlFile), "<Komunikaty><Komunikat><Id>8</Id><WazneDo>12/31/2099</WazneDo></Komunikat>" +
-                    "<Komunikat><Id>9</Id><WazneDo>01/01/2000</WazneDo></Komunikat><Komunikat><Id>10</Id><WazneDo /></Komunikat></Komunikaty>");
+                // A message sent with no expiry date is stored with an empty WazneDo; sign-in goes on past it.
+                File.WriteAllText(home.File(Resource.xmlFile), "<Komunikaty><Komunikat><Id>10</Id><WazneDo /></Komunikat><Komunikat><Id>8</Id><WazneDo>12/31/2099</WazneDo></Komunikat>" +
+                    "<Komunikat><Id>9</Id><WazneDo>01/01/2000</WazneDo></Komunikat></Komunikaty>");
                 Process app = Launch(home, "1001");
                 try
                 {
