@@ -4,6 +4,7 @@
  * built program started under Mono, and the IPC channel that other programs call.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -152,6 +153,7 @@ namespace DrameLix.APP.Tests
         public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
         public readonly string Root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private Informator m_Informator;
+        private readonly List<Process> m_Launched = new List<Process>();
 
         public Home(string serviceUrl = null)
         {
@@ -191,7 +193,7 @@ namespace DrameLix.APP.Tests
             }
         }));
 
-        /// <summary>The built program, started under Mono as the README starts it.</summary>
+        /// <summary>The built program, started under Mono as the README starts it; it ends with this home.</summary>
         public Process Launch()
         {
             Process p = Service.Start("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Komunikator.exe")}\"", psi =>
@@ -201,6 +203,7 @@ namespace DrameLix.APP.Tests
                 psi.EnvironmentVariables["MONO_IOMAP"] = "all";
                 psi.EnvironmentVariables["LANG"] = "C.UTF-8";
             });
+            m_Launched.Add(p);
             return p;
         }
 
@@ -227,6 +230,11 @@ namespace DrameLix.APP.Tests
             {
                 m_Informator.StopThreadProc();
                 WaitHandle.WaitAll(m_Informator.WaitEvent, 10000);
+            }
+            foreach (Process p in m_Launched.Where(p => !p.HasExited))
+            {
+                p.Kill();
+                p.WaitForExit();
             }
             try
             {

@@ -26,21 +26,14 @@ namespace DrameLix.APP.Tests
                 File.SetLastWriteTime(home.File("recent.log"), DateTime.Now.AddHours(-1));
 
                 Process app = home.Launch();
-                try
-                {
-                    Wait.For(() => Directory.GetFiles(home.Data, DateTime.Now.ToString("dd_MM_yyyy") + "_*_KomunikatorLog.log").Length == 1, "the dated log");
-                    Assert.False(File.Exists(home.File("old.log")));
-                    Assert.True(File.Exists(home.File("recent.log")));
+                Wait.For(() => Directory.GetFiles(home.Data, DateTime.Now.ToString("dd_MM_yyyy") + "_*_KomunikatorLog.log").Length == 1, "the dated log");
+                Assert.False(File.Exists(home.File("old.log")));
+                Assert.True(File.Exists(home.File("recent.log")));
 
-                    Process second = home.Launch();
-                    Assert.True(second.WaitForExit(30000));
-                    Assert.Contains(Resource.IsRun, second.StandardOutput.ReadToEnd());
-                    Assert.False(app.HasExited);
-                }
-                finally
-                {
-                    app.Kill();
-                }
+                Process second = home.Launch();
+                Assert.True(second.WaitForExit(30000));
+                Assert.Contains(Resource.IsRun, second.StandardOutput.ReadToEnd());
+                Assert.False(app.HasExited);
             }
         }
 
@@ -50,29 +43,22 @@ namespace DrameLix.APP.Tests
             using (Service service = new Service(Service.Message("1001", "1"), Service.Message("1001", "2"), Service.Message("2002", "2"), Service.Message("2002", "3")))
             using (Home home = new Home(service.Url))
             {
-                Process app = Launch(home, "1001", "2002");
-                try
-                {
-                    Wait.For(() => home.Ids.Length == 3, "the messages of both SNs");
-                    Assert.Equal(new[] { "1", "2", "3" }, home.Ids);
-                    Assert.Contains("XSLKomunikaty.xslt", home.Load(Resource.xmlFile).FirstChild.Value);
-                    Assert.InRange(home.LastGet, DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
+                Launch(home, "1001", "2002");
+                Wait.For(() => home.Ids.Length == 3, "the messages of both SNs");
+                Assert.Equal(new[] { "1", "2", "3" }, home.Ids);
+                Assert.Contains("XSLKomunikaty.xslt", home.Load(Resource.xmlFile).FirstChild.Value);
+                Assert.InRange(home.LastGet, DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
 
-                    // The page that the list window shows, from the files copied to the data folder.
-                    XslCompiledTransform xslt = new XslCompiledTransform();
-                    xslt.Load(home.File(Resource.xslFile));
-                    StringWriter page = new StringWriter();
-                    xslt.Transform(home.File(Resource.xmlFile), null, page);
-                    foreach (string text in new[] { "Tytuł 3", "Wstęp 3", "12/31/2099", "Rodzaj 3", "12/01/2026", "http://informator.example/3", Resource.cssFile })
-                    {
-                        Assert.Contains(text, page.ToString());
-                    }
-                    Assert.True(File.Exists(home.File(Resource.cssFile)));
-                }
-                finally
+                // The page that the list window shows, from the files copied to the data folder.
+                XslCompiledTransform xslt = new XslCompiledTransform();
+                xslt.Load(home.File(Resource.xslFile));
+                StringWriter page = new StringWriter();
+                xslt.Transform(home.File(Resource.xmlFile), null, page);
+                foreach (string text in new[] { "Tytuł 3", "Wstęp 3", "12/31/2099", "Rodzaj 3", "12/01/2026", "http://informator.example/3", Resource.cssFile })
                 {
-                    app.Kill();
+                    Assert.Contains(text, page.ToString());
                 }
+                Assert.True(File.Exists(home.File(Resource.cssFile)));
             }
         }
 
@@ -85,25 +71,18 @@ namespace DrameLix.APP.Tests
                 // A message sent with no expiry date is stored with an empty WazneDo; sign-in goes on past it.
                 File.WriteAllText(home.File(Resource.xmlFile), "<Komunikaty><Komunikat><Id>10</Id><WazneDo /></Komunikat><Komunikat><Id>8</Id><WazneDo>12/31/2099</WazneDo></Komunikat>" +
                     "<Komunikat><Id>9</Id><WazneDo>01/01/2000</WazneDo></Komunikat></Komunikaty>");
-                Process app = Launch(home, "1001");
-                try
-                {
-                    Assert.Contains("1", home.Ids);
-                    service.Serve(Service.Message("1001", "1"), Service.Message("1001", "4"));
+                Launch(home, "1001");
+                Assert.Contains("1", home.Ids);
+                service.Serve(Service.Message("1001", "1"), Service.Message("1001", "4"));
 
-                    XmlDocument config = home.Load(Resource.configFile);
-                    config.SelectSingleNode("//" + Resource.lastGet).InnerText = DateTime.Now.AddDays(-1).ToString(CultureInfo.InvariantCulture);
-                    config.Save(home.File("next.xml"));
-                    File.Replace(home.File("next.xml"), home.File(Resource.configFile), null);
+                XmlDocument config = home.Load(Resource.configFile);
+                config.SelectSingleNode("//" + Resource.lastGet).InnerText = DateTime.Now.AddDays(-1).ToString(CultureInfo.InvariantCulture);
+                config.Save(home.File("next.xml"));
+                File.Replace(home.File("next.xml"), home.File(Resource.configFile), null);
 
-                    Wait.For(() => home.Ids.Contains("4"), "the refresh");
-                    Assert.Equal(new[] { "8", "1", "4" }, home.Ids);
-                    Assert.InRange(home.LastGet, DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
-                }
-                finally
-                {
-                    app.Kill();
-                }
+                Wait.For(() => home.Ids.Contains("4"), "the refresh");
+                Assert.Equal(new[] { "8", "1", "4" }, home.Ids);
+                Assert.InRange(home.LastGet, DateTime.Now.AddHours(23), DateTime.Now.AddDays(1));
             }
         }
 
@@ -113,19 +92,12 @@ namespace DrameLix.APP.Tests
             using (Service service = new Service(Service.Message("1001", "1")))
             using (Home home = new Home(service.Url))
             {
-                Process app = Launch(home, "1001");
-                try
-                {
-                    Assert.Equal("", Windows("^Komunikaty$"));
+                Launch(home, "1001");
+                Assert.Equal("", Windows("^Komunikaty$"));
 
-                    Home.Remote().Show();
+                Home.Remote().Show();
 
-                    Wait.For(() => Windows("^Komunikaty$") != "", "the list window");
-                }
-                finally
-                {
-                    app.Kill();
-                }
+                Wait.For(() => Windows("^Komunikaty$") != "", "the list window");
             }
         }
 
