@@ -33,17 +33,17 @@ namespace DrameLix.APP
 
         private LockBool m_DoWork = true;
         private Thread m_Thread = null;
-        private LockBool m_Bllink = false;
+        private LockBool m_Blink = false;
         private LockBool m_doBrowser = false;
         private LockBool m_saKomunikaty = false;
 
         private object m_BrowserLock = new object();
 
-        private object m_przypomnijR = new object();
+        private object m_przypomnijLock = new object();
         private DateTime m_przypomnij = DateTime.MinValue;
 
         private DateTime m_lastGet = DateTime.MinValue;
-        private System.Timers.Timer m_Tirmer = new System.Timers.Timer(DrameLix.APP.Properties.Settings.Default.Interwal);
+        private System.Timers.Timer m_Timer = new System.Timers.Timer(DrameLix.APP.Properties.Settings.Default.Interwal);
         
         private StreamWriter m_log = null;
 
@@ -83,7 +83,7 @@ namespace DrameLix.APP
                 thr.Start();
    
 
-                m_Tirmer.Elapsed += new ElapsedEventHandler(m_Tirmer_Elapsed);
+                m_Timer.Elapsed += new ElapsedEventHandler(m_Timer_Elapsed);
             }
             catch (Exception ex)
             {
@@ -186,7 +186,7 @@ namespace DrameLix.APP
         public void StopThreadProc()
         {
             m_saKomunikaty = false;
-            _ShowIcom(false);
+            _ShowIcon(false);
 
             m_DoWork = false;
         }
@@ -201,7 +201,7 @@ namespace DrameLix.APP
                     {
                         if (_GetNews(strSN))
                         {
-                            _ShowIcom(true);
+                            _ShowIcon(true);
                         }
 
                         m_SNLogin.Add(strSN);
@@ -445,7 +445,7 @@ namespace DrameLix.APP
         
         void _CheckAktywneKomunikaty()
         {
-            if (m_Bllink)
+            if (m_Blink)
             {
                 return;
             }
@@ -495,15 +495,15 @@ namespace DrameLix.APP
             }
         }
 
-        private void _ShowIcom(bool bShow) 
+        private void _ShowIcon(bool bShow) 
         {
             lock (m_Ni)
             {
-                m_Bllink = bShow;
+                m_Blink = bShow;
 
-                lock (m_Tirmer)
+                lock (m_Timer)
                 {
-                    m_Tirmer.Enabled = bShow;
+                    m_Timer.Enabled = bShow;
                 }
 
                 if (bShow)
@@ -530,7 +530,7 @@ namespace DrameLix.APP
                 return;
             }
 
-            _ShowIcom(false);
+            _ShowIcon(false);
 
             lock (m_BrowserLock)
             {
@@ -559,7 +559,7 @@ namespace DrameLix.APP
 
                 notifyMenu.MenuItems.Add(new MenuItem("-"));
 
-                if (m_Bllink)
+                if (m_Blink)
                 {
                     mi = new MenuItem(@"&Odłóż na...");
                     mi.Click += new EventHandler(mn_ClickOdloz);
@@ -629,7 +629,7 @@ namespace DrameLix.APP
                             FormOdlozDo odlozDoForm = new FormOdlozDo();
                             if (odlozDoForm.ShowDialog() == DialogResult.OK)
                             {
-                                lock (m_przypomnijR)
+                                lock (m_przypomnijLock)
                                 {
                                     m_przypomnij = odlozDoForm.DateTimeValue;
                                 }
@@ -638,7 +638,7 @@ namespace DrameLix.APP
                         }
                     case 3:
                         {
-                            lock (m_przypomnijR)
+                            lock (m_przypomnijLock)
                             {
                                 m_przypomnij = DateTime.Now.AddMinutes(5);
                             }
@@ -646,7 +646,7 @@ namespace DrameLix.APP
                         }
                     case 4:
                         {
-                            lock (m_przypomnijR)
+                            lock (m_przypomnijLock)
                             {
                                 m_przypomnij = DateTime.Now.AddMinutes(10);
                             }
@@ -654,7 +654,7 @@ namespace DrameLix.APP
                         }
                     case 5:
                         {
-                            lock (m_przypomnijR)
+                            lock (m_przypomnijLock)
                             {
                                 m_przypomnij = DateTime.Now.AddMinutes(15);
                             }
@@ -743,7 +743,7 @@ namespace DrameLix.APP
             DrameLix.APP.KomunikatorWS.Informator ws = new DrameLix.APP.KomunikatorWS.Informator();
             ws.Proxy = WebRequest.DefaultWebProxy;
 
-            DataTable komunikaDt = null;
+            DataTable komunikatyDt = null;
 
             m_lastGet = DateTime.Now.AddDays(1);
             SetConfigData(Resource.lastGet, m_lastGet.ToString());
@@ -752,7 +752,7 @@ namespace DrameLix.APP
             {
                 try
                 {
-                    komunikaDt = ws.Komunikaty(strSN);
+                    komunikatyDt = ws.Komunikaty(strSN);
                 }
                 catch (WebException e)
                 {
@@ -764,7 +764,7 @@ namespace DrameLix.APP
                         if (naf.ShowDialog() == DialogResult.OK)
                         {
                             CredentialCache pc = null;
-                            ws.Proxy.Credentials = naf.GetCreditalsAll(ref pc);
+                            ws.Proxy.Credentials = naf.GetCredentialsAll(ref pc);
                             ws.Credentials = pc;
                             ws.UseDefaultCredentials = false;
                         }
@@ -780,7 +780,7 @@ namespace DrameLix.APP
                 }
             }
 
-            while (komunikaDt == null);
+            while (komunikatyDt == null);
 
             XmlDocument doc = new XmlDocument();
             XmlNamespaceManager namespaceManager = new XmlNamespaceManager(doc.NameTable);
@@ -798,7 +798,7 @@ namespace DrameLix.APP
                 doc.AppendChild(doc.CreateNode(XmlNodeType.Element, Resource.xmlDokumentNode, ""));
             }
 
-            foreach (DataRow r in komunikaDt.Rows)
+            foreach (DataRow r in komunikatyDt.Rows)
             {
                 XmlNodeList komunikatList = doc.SelectNodes(String.Format("//{0}[{1} = \"{2}\"]", Resource.xmlKomunikatNode, Resource.xmlId, r["Id"]), namespaceManager);
 
@@ -1062,14 +1062,14 @@ namespace DrameLix.APP
             {
                 if (_GetNews())
                 {
-                    _ShowIcom(true);
+                    _ShowIcon(true);
                 }
             }
         }
 
         static bool bChange = false;
 
-        void m_Tirmer_Elapsed(object sender, ElapsedEventArgs e)
+        void m_Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             lock (m_Ni)
             {
@@ -1104,25 +1104,25 @@ namespace DrameLix.APP
                     }
                     m_Ni.Icon = Resource.letters;
                     m_Ni.ShowBalloonTip(30000);
-                    lock (m_Tirmer)
+                    lock (m_Timer)
                     {
-                        m_Tirmer.Enabled = true;
+                        m_Timer.Enabled = true;
                     }
                 }
-                while (m_Bllink)
+                while (m_Blink)
                 {
-                    DateTime tmRemaind;
-                    lock (m_przypomnijR)
+                    DateTime tmRemind;
+                    lock (m_przypomnijLock)
                     {
-                        tmRemaind = m_przypomnij;
+                        tmRemind = m_przypomnij;
                     }
-                    if (tmRemaind != DateTime.MinValue)
+                    if (tmRemind != DateTime.MinValue)
                     {
-                        if (tmRemaind > DateTime.Now)
+                        if (tmRemind > DateTime.Now)
                         {
-                            lock (m_Tirmer)
+                            lock (m_Timer)
                             {
-                                m_Tirmer.Enabled = false;
+                                m_Timer.Enabled = false;
                             }
 
                             lock (m_Ni)
@@ -1140,12 +1140,12 @@ namespace DrameLix.APP
                             {
                                 m_Ni.ShowBalloonTip(3000);
                             }
-                            lock (m_Tirmer)
+                            lock (m_Timer)
                             {
-                                m_Tirmer.Enabled = true;
+                                m_Timer.Enabled = true;
                             }
 
-                            lock (m_przypomnijR)
+                            lock (m_przypomnijLock)
                             {
                                 m_przypomnij = DateTime.MinValue;
                             }

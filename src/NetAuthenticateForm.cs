@@ -61,7 +61,7 @@ namespace DrameLix.APP
         /// <summary>
         /// Zwraca dane logowania do proxy, a w cache te same dane dla adresu usługi
         /// </summary>
-        public NetworkCredential GetCreditalsAll(ref CredentialCache cache)
+        public NetworkCredential GetCredentialsAll(ref CredentialCache cache)
         {
             NetworkCredential nc = new NetworkCredential(textBoxUzytkownik.Text, textBoxHaslo.Text, textBoxDomena.Text);
 

@@ -121,7 +121,7 @@ namespace DrameLix.APP.Tests
                 Call(inf, "Ni_MouseClick", ni, leftClick);
                 Form browser = (Form)Field(inf, "m_Browser");
                 Assert.True(inf.IsBrowser);
-                Assert.False(((System.Timers.Timer)Field(inf, "m_Tirmer")).Enabled);
+                Assert.False(((System.Timers.Timer)Field(inf, "m_Timer")).Enabled);
                 Thread.Sleep(1000);
                 Assert.Equal(255, alpha());
 
@@ -143,7 +143,7 @@ namespace DrameLix.APP.Tests
             {
                 Informator inf = home.Start(null);
                 NotifyIcon ni = (NotifyIcon)Field(inf, "m_Ni");
-                typeof(Informator).GetField("m_Bllink", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(inf, new LockBool(true));
+                typeof(Informator).GetField("m_Blink", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(inf, new LockBool(true));
                 Call(inf, "Ni_MouseClick", ni, new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0));
                 Func<string, MenuItem> item = text => ni.ContextMenu.MenuItems.Cast<MenuItem>().Single(mi => mi.Text.Replace("&", "").EndsWith(text));
                 Func<DateTime> snooze = () => (DateTime)Field(inf, "m_przypomnij");
