@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using System.Diagnostics;
 using System.Text;
 using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Threading;
 using System.Xml;
 using System.Timers;
@@ -26,7 +24,6 @@ namespace DrameLix.APP
         private const int MutexTimeOut = 100;
 
         private List<String> m_SNLogin;
-        private string m_strSM = string.Empty;
 
         private FormBrowser m_Browser = null;
         private NotifyIcon m_Ni = null;
@@ -126,14 +123,10 @@ namespace DrameLix.APP
         {
             get
             {
-                bool bValue = false;
-
                 lock (m_BrowserLock)
                 {
-                    bValue = m_Browser != null;
+                    return m_Browser != null;
                 }
-
-                return bValue;
             }
         }
 
@@ -141,14 +134,10 @@ namespace DrameLix.APP
         {
             get
             {
-                bool bRep = false;
-
                 lock (m_doBrowser)
                 {
-                    bRep = m_doBrowser;
+                    return m_doBrowser;
                 }
-
-                return bRep;
             }
 
             set
@@ -264,7 +253,7 @@ namespace DrameLix.APP
 
         private void _ThreadWork()
         {
-            ManualResetEvent ResetEvent = new ManualResetEvent(false); ;
+            ManualResetEvent ResetEvent = new ManualResetEvent(false);
             lock (m_WaitEvent)
             {
                 m_WaitEvent.Add(ResetEvent);
@@ -372,7 +361,7 @@ namespace DrameLix.APP
 
             using (Mutex mutex = new Mutex(false, Resource.MutexName))
             {
-                ManualResetEvent ResetEvent = new ManualResetEvent(false); ;
+                ManualResetEvent ResetEvent = new ManualResetEvent(false);
                 lock (m_WaitEvent)
                 {
                     m_WaitEvent.Add(ResetEvent);
@@ -395,14 +384,13 @@ namespace DrameLix.APP
                                     _CheckAktywneKomunikaty();
 
                                     XmlDocument doc = new XmlDocument();
-                                    XmlNamespaceManager namespaceManager = new XmlNamespaceManager(doc.NameTable);
                                     XmlNodeList komunikatList = null;
 
                                     if (File.Exists(FilePath(Environment.SpecialFolder.LocalApplicationData) + Resource.configFile) == true)
                                     {
                                         doc.Load(FilePath(Environment.SpecialFolder.LocalApplicationData) + Resource.configFile);
 
-                                        komunikatList = doc.SelectNodes(String.Format("//{0}", Resource.xmlItem), namespaceManager);
+                                        komunikatList = doc.SelectNodes(String.Format("//{0}", Resource.xmlItem));
 
                                         foreach (XmlNode knode in komunikatList)
                                         {
@@ -451,7 +439,6 @@ namespace DrameLix.APP
             }
 
             XmlDocument doc = new XmlDocument();
-            XmlNamespaceManager namespaceManager = new XmlNamespaceManager(doc.NameTable);
 
             String strFileName = FilePath(Environment.SpecialFolder.LocalApplicationData) + Resource.xmlFile;
 
@@ -618,9 +605,7 @@ namespace DrameLix.APP
 
             if (mn != null)
             {
-                int iIndex = mn.Index;
-
-                switch (iIndex)
+                switch (mn.Index)
                 {
                     case 0: break;
                     case 1: break;
@@ -783,7 +768,6 @@ namespace DrameLix.APP
             while (komunikatyDt == null);
 
             XmlDocument doc = new XmlDocument();
-            XmlNamespaceManager namespaceManager = new XmlNamespaceManager(doc.NameTable);
 
             String strFileName = FilePath(Environment.SpecialFolder.LocalApplicationData) + Resource.xmlFile;
 
@@ -800,7 +784,7 @@ namespace DrameLix.APP
 
             foreach (DataRow r in komunikatyDt.Rows)
             {
-                XmlNodeList komunikatList = doc.SelectNodes(String.Format("//{0}[{1} = \"{2}\"]", Resource.xmlKomunikatNode, Resource.xmlId, r["Id"]), namespaceManager);
+                XmlNodeList komunikatList = doc.SelectNodes(String.Format("//{0}[{1} = \"{2}\"]", Resource.xmlKomunikatNode, Resource.xmlId, r["Id"]));
 
                 if (komunikatList.Count > 1)
                 {
@@ -837,7 +821,6 @@ namespace DrameLix.APP
         private void _CompactNews()
         {
             XmlDocument doc = new XmlDocument();
-            XmlNamespaceManager namespaceManager = new XmlNamespaceManager(doc.NameTable);
 
             string strFileName = FilePath(Environment.SpecialFolder.LocalApplicationData) + Resource.xmlFile;
 
@@ -960,7 +943,6 @@ namespace DrameLix.APP
                     try
                     {
                         XmlDocument doc = new XmlDocument();
-                        XmlNamespaceManager namespaceManager = new XmlNamespaceManager(doc.NameTable);
 
                         if (File.Exists(FilePath(Environment.SpecialFolder.LocalApplicationData) + Resource.configFile) == true)
                         {
@@ -991,7 +973,6 @@ namespace DrameLix.APP
                     try
                     {
                         XmlDocument doc = new XmlDocument();
-                        XmlNamespaceManager namespaceManager = new XmlNamespaceManager(doc.NameTable);
                         String strFileName = FilePath(Environment.SpecialFolder.LocalApplicationData) + Resource.configFile;
 
                         if (File.Exists(strFileName) == true)

@@ -10,7 +10,6 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Threading;
-using System.Security.Principal;
 using System.Diagnostics;
 using System.IO;
 
@@ -138,12 +137,10 @@ namespace DrameLix.APP
         /// </summary>
         public static implicit operator bool(LockBool lb)
         {
-            bool temp;
             lock (lb)
             {
-                temp = lb.m_value;
+                return lb.m_value;
             }
-            return temp;
         }
 
         /// <summary>
